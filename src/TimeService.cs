@@ -6,7 +6,8 @@ namespace BrateVo.DotRike.Game
 {
     public class TimeService
     {
-        readonly string[] NtpServers = new[] { "ntp.nict.jp", "time.google.com", "time.windows.com" };
+        // NTP_SERVERS (comma-separated host names) replaces the list when it is set.
+        readonly string[] NtpServers = Environment.GetEnvironmentVariable("NTP_SERVERS")?.Split(',') ?? new[] { "ntp.nict.jp", "time.google.com", "time.windows.com" };
         const int ReceiveTimeout = 1000;
 
         /// <summary>

@@ -204,10 +204,7 @@ namespace BrateVo.DotRike.Game.Children
 
             // チュートリアルダンジョンにデータがあれば削除する
             int? tutorialMasterId = FindTutorialDungeonMasterId();
-            // When no tutorial dungeon exists, this returns before anything is applied, so the
-            // opening-read flag is not reset either.
-            if (!tutorialMasterId.HasValue) return;
-            var tutorialRecord = Repository.DungeonRecords.GetItem(tutorialMasterId.Value);
+            var tutorialRecord = tutorialMasterId.HasValue ? Repository.DungeonRecords.GetItem(tutorialMasterId.Value) : null;
             if (tutorialRecord != null)
             {
                 items.Add(new SyncDifferenceItem(nameof(Repository.DungeonRecords), InventoryItemChangedArg.Remove(tutorialRecord)));

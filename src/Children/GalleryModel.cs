@@ -189,7 +189,7 @@ namespace BrateVo.DotRike.Game.Children
             }
             if (itemList.Any())
             {
-                Parent.ItemModel.AddStorehouseItems(gift.Items);
+                Parent.ItemModel.AddStorehouseItems(itemList);
             }
             // The save here runs only when titles were present.
             if (acquiredItemSyncDifferenceItem.Any())
@@ -245,7 +245,7 @@ namespace BrateVo.DotRike.Game.Children
         {
             foreach (var itemMasterId in itemMasterIds)
             {
-                var galleryAchievementItem = CreateGalleryAchievementItem(itemMasterId, isAcquired: true);
+                var galleryAchievementItem = CreateGalleryAchievementItem(itemMasterId, isAcquired);
                 if (galleryAchievementItem != null)
                 {
                     yield return galleryAchievementItem;
@@ -315,9 +315,10 @@ namespace BrateVo.DotRike.Game.Children
                     else
                     {
                         // Item records produce an update only when the acquired flag differs;
-                        // equal records produce nothing.
+                        // equal records produce nothing. Acquired stays set once it is.
                         if (((GalleryAchievementItem)hasAchievement).IsAcquired != ((GalleryAchievementItem)achievement).IsAcquired)
                         {
+                            ((GalleryAchievementItem)hasAchievement).IsAcquired |= ((GalleryAchievementItem)achievement).IsAcquired;
                             yield return new SyncDifferenceItem("GalleryAchievements", InventoryItemChangedArg.Update(hasAchievement));
                         }
                     }
@@ -355,9 +356,9 @@ namespace BrateVo.DotRike.Game.Children
             {
                 yield break;
             }
-            // The difference item is a Reset built from this batch's picks alone, so the entries
-            // passed to the sync must be the full intended list.
-            yield return CreateFavoriteMonstersSyncDifferenceItem(favoriteMonsterList);
+            // The difference item is a Reset, so it carries the saved favourites followed by this
+            // batch's picks.
+            yield return CreateFavoriteMonstersSyncDifferenceItem(favoriteMonsters.Concat(favoriteMonsterList));
         }
 
         #region Debug

@@ -38,7 +38,7 @@ namespace BrateVo.DotRike.Game.Children
         private ClientConfig _config;
         /// <summary>
         /// Loaded lazily on first access; the first read of any setting also pushes the loaded
-        /// values to the volume, left-handed and push-notification streams.
+        /// values to every setting stream.
         /// </summary>
         private ClientConfig Config
         {
@@ -202,15 +202,17 @@ namespace BrateVo.DotRike.Game.Children
         }
 
         /// <summary>
-        /// Only three streams are seeded here, so the game pad, dash mode and language streams keep
-        /// their initial value until the matching setter runs.
+        /// Every setting stream is seeded here with the loaded value.
         /// </summary>
         private void LoadClientConfig()
         {
             _config = LoadClientConfigInternal(Storage);
             _volumeChanged.OnNext(_config);
+            _isUseGamePadChanged.OnNext(_config.IsUseGamePad);
             _isLeftHandedChanged.OnNext(_config.IsLeftHanded);
+            _dashModeChanged.OnNext(_config.IsDashModeDisabled);
             _usePushNotificationsChanged.OnNext(_config.UsePushNotifications);
+            _languageCodeChanged.OnNext(_config.LanguageCode);
         }
 
         /// <summary>
@@ -234,9 +236,8 @@ namespace BrateVo.DotRike.Game.Children
 
         public void SaveClientConfig()
         {
-            // Writes the cached config as it stands; if no setting has been read or written yet,
-            // the cache is still null.
-            SaveClientConfigInternal(Storage, _config);
+            // Writes the config as it stands, loading it first if no setting has been read yet.
+            SaveClientConfigInternal(Storage, Config);
         }
 
         static void SaveClientConfigInternal(IStorage baseStorage, ClientConfig config)
