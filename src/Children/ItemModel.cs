@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using OcCommon.Inventories;
+using BrateVo.DotRike.Utility;
 
 namespace BrateVo.DotRike.Game.Children
 {
@@ -47,9 +48,14 @@ namespace BrateVo.DotRike.Game.Children
 
         IEnumerable<Item> AllItems => Repository.StorehouseItems.Items.Concat(Repository.BaggageItems.Items);
 
-        /// <summary>The item masters of the headgear the player owns, for any character.</summary>
+        /// <summary>
+        /// The item masters of the headgear the player owns, for any character: received as items or
+        /// bought in a shop.
+        /// </summary>
         public IEnumerable<ItemMaster> GetHeadgearItemsForAllCharacters() =>
-            AllItems.Select(x => Masters.GetItem(x.ItemMasterId)).Where(x => x?.Type == ItemCategoryType.Headgear).Distinct();
+            AllItems.Select(x => x.ItemMasterId)
+                .Concat(Repository.PurchasedShopMasterIds.Items.SelectMany(x => Masters.GetShop(x.Value).GetRewardItems()).Select(x => x.ItemMasterId))
+                .Select(Masters.GetItem).Where(x => x?.Type == ItemCategoryType.Headgear).Distinct();
 
         /// <summary>The character whose headgear the item is.</summary>
         public bool TryGetCharacterMaster(int itemMasterId, out CharacterMaster characterMaster)
