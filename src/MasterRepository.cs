@@ -38,7 +38,7 @@ namespace BrateVo.DotRike.Game
             public ExpeditionSettingMaster ExpeditionSettingMaster { get; set; }
         }
 
-        public const string MasterVersionFileName = "MasterVersion.json";
+        const string MasterVersionFileName = "MasterVersion.json";
         const string MastersFolder = "Masters/";
 
         MasterData _data;
