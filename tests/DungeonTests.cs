@@ -147,6 +147,7 @@ namespace BrateVo.DotRike.Game.Tests
             m = Game.Reload(g).DungeonModel;
             Assert.True(m.IsUnlocked(3) && m.IsDungeonSalvation && m.IsOpeningRead && m.IsEndingRead && m.IsTutorialCleared);
             Assert.True(m.IsPlayEnding(6) && !m.IsPlayEnding(2));
+            Assert.Equal((1, 1), (m.FindTutorialDungeonMasterId(), m.TutorialCharacterMasterId));
             m.DebugOpeningRedisplay();
             m.DebugEndingUnread();
             m = Game.Reload(g).DungeonModel;
