@@ -98,8 +98,10 @@ namespace BrateVo.DotRike.Game.Tests
         {
             var game = Game.Create();
             game.ReadDramaModel.SetDramaAsRead(DramaCategory.Hint, 2, 1);
+            game.ReadDramaModel.SetDramaAsRead(DramaCategory.Hint, 2, 17);
             var read = Game.Reload(game).ReadDramaModel;
             Assert.False(read.IsUnread(DramaCategory.Hint, 2, 1));
+            Assert.False(read.IsUnread(DramaCategory.Hint, 2, 17));
             Assert.False(read.IsUnread(DramaCategory.Hint, 2, null));
             Assert.True(read.IsUnread(DramaCategory.Hint, 2, 3));
             Assert.True(read.IsUnread(DramaCategory.Main, 2, 1));

@@ -140,6 +140,16 @@ namespace BrateVo.DotRike.Game.Tests
             game.ShopModel.ClearWatchedAd();
             Assert.Equal(new[] { false, false, false }, game.ShopModel.GetAdViewers());
             Assert.Equal(new[] { false, false, false }, Game.Reload(game).ShopModel.GetAdViewers());
+
+            // Outside every window there are no slots and no next time; a window whose end hour
+            // starts no other window has no next time either.
+            var hour = DateTimeOffset.UtcNow.Hour;
+            var zones = game.Masters.ShopSettingMaster;
+            zones.TimeZones = new[] { new CampaignTimeZone { StartHour = (hour + 2) % 24, EndHour = (hour + 3) % 24 } };
+            Assert.Empty(game.ShopModel.GetAdViewers());
+            Assert.False(game.ShopModel.TryGetNextCampaignTime(out _));
+            zones.TimeZones = new[] { new CampaignTimeZone { StartHour = (hour + 23) % 24, EndHour = (hour + 2) % 24 } };
+            Assert.False(game.ShopModel.TryGetNextCampaignTime(out _));
         }
 
         [Fact]

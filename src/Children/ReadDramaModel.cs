@@ -66,12 +66,12 @@ namespace BrateVo.DotRike.Game.Children
         /// <summary>
         /// 既読ドラマIDを求める
         /// </summary>
-        private int CalcId(DramaCategory category, int dramaId, int characterMasterId)
+        private long CalcId(DramaCategory category, int dramaId, int characterMasterId)
         {
-            // Packs the key as character << 28, scene << 8, category; for example character 1,
-            // scene 2, category 3 gives 268435968. Scene needs to fit in 20 bits and category in
-            // 8, or neighbouring fields overlap.
-            return characterMasterId << 28 | dramaId << 8 | (int)category;
+            // Packs the key as character << 28, scene << 8, category in 64 bits; for example
+            // character 1, scene 2, category 3 gives 268435971. Scene needs to fit in 20 bits and
+            // category in 8, or neighbouring fields overlap.
+            return (long)characterMasterId << 28 | dramaId << 8 | (int)category;
         }
     }
 }

@@ -302,10 +302,12 @@ namespace BrateVo.DotRike.Game.Children
                 return null;
 
             var timeZone = GetTimeZone(dt.Value.UtcDateTime.Hour);
+            if (timeZone == null)
+                return null;
 
-            // The cached info is rebuilt only when the time window changes; views recorded between
-            // calls are carried in its array.
-            if (_nowAdViewersInfo == null || !_nowAdViewersInfo.Equals(timeZone))
+            // The cached info is rebuilt only when the time window or its day changes; views
+            // recorded between calls are carried in its array.
+            if (_nowAdViewersInfo == null || !_nowAdViewersInfo.Equals(timeZone, dt.Value))
             {
                 _nowAdViewersInfo = new AdViewersInfo(Parent, dt.Value, timeZone);
             }
@@ -357,6 +359,8 @@ namespace BrateVo.DotRike.Game.Children
             // as starting today at its start hour in UTC, or tomorrow if that time has already
             // passed.
             var nextTimeZone = GetTimeZone(info.TimeZone.EndHour);
+            if (nextTimeZone == null)
+                return false;
             var utcDt = dt.Value.UtcDateTime;
             nextDt = new DateTimeOffset(utcDt.Year, utcDt.Month, utcDt.Day, nextTimeZone.StartHour, 0, 0, new TimeSpan(0));
             // For example, at 23:00 UTC with a next start hour of 6, today's 06:00 has passed, so
@@ -383,10 +387,12 @@ namespace BrateVo.DotRike.Game.Children
             internal CampaignTimeZone TimeZone;
             internal bool[] IsViews;
             GameModel _game;
+            DateTimeOffset _createdDt;
 
             internal AdViewersInfo(GameModel game, DateTimeOffset nowDt, CampaignTimeZone timeZone)
             {
                 _game = game;
+                _createdDt = nowDt;
 
                 TimeZone = timeZone;
                 var medalAcquisitionUpperLimit = _game.Masters.ShopSettingMaster.MedalAcquisitionUpperLimit;
@@ -430,9 +436,9 @@ namespace BrateVo.DotRike.Game.Children
                 _game.ItemModel.AddMedal(1);
             }
 
-            internal bool Equals(CampaignTimeZone tz)
+            internal bool Equals(CampaignTimeZone tz, DateTimeOffset nowDt)
             {
-                return tz.StartHour == TimeZone.StartHour && tz.EndHour == TimeZone.EndHour;
+                return tz.StartHour == TimeZone.StartHour && tz.EndHour == TimeZone.EndHour && WithinRange(nowDt, _createdDt);
             }
 
             private int GetAdWatchedCount(SyncRepository repository, DateTimeOffset nowDt, CampaignTimeZone tz)

@@ -58,7 +58,7 @@ namespace BrateVo.DotRike.DataModels
 
     public class ReadDrama
     {
-        public ReadDrama(int id, DramaCategory category, int dramaId, int characterMasterId)
+        public ReadDrama(long id, DramaCategory category, int dramaId, int characterMasterId)
         {
             Id = id;
             Category = category;
@@ -66,7 +66,7 @@ namespace BrateVo.DotRike.DataModels
             CharacterMasterId = characterMasterId;
         }
 
-        public int Id { get; }
+        public long Id { get; }
         public DramaCategory Category { get; }
         public int DramaId { get; }
         public int CharacterMasterId { get; }
