@@ -248,7 +248,7 @@ namespace BrateVo.DotRike.Game.Children
         /// <returns>ランキングに記録を追加したかどうかが返る。</returns>
         public bool AddAdventureResult(DungeonResultType resultType, AdventureResult result)
         {
-            bool result2 = false;
+            bool isAddedToRanking = false;
             DungeonMaster dungeonMaster = result.DungeonMaster;
             // An empty shop lineup is filled before the result is saved, so the shop always has a
             // lineup once a run has ended.
@@ -282,7 +282,7 @@ namespace BrateVo.DotRike.Game.Children
                 // whether the result went into the ranking storage.
                 if (dungeonMaster.IsNormal || dungeonMaster.IsTimeAttack || dungeonMaster.IsBossRush)
                 {
-                    result2 = true;
+                    isAddedToRanking = true;
                     RankingStorage.Add(result);
                 }
             }
@@ -337,7 +337,7 @@ namespace BrateVo.DotRike.Game.Children
             Repository.ChangeImmediate(updates.ToArray());
             Parent.SaveSyncResult();
             Parent.ExpeditionModel.UpdateUnlockState();
-            return result2;
+            return isAddedToRanking;
         }
 
         /// <summary>
@@ -378,8 +378,8 @@ namespace BrateVo.DotRike.Game.Children
             foreach (int id in ids)
             {
                 ActionRecordDungeon record = repository.DungeonRecords.GetItem(id);
-                int achivedCount = record.AchievedCount;
-                if (achivedCount != 0)
+                int achievedCount = record.AchievedCount;
+                if (achievedCount != 0)
                 {
                     record.Sealed = (record.Sealed ?? 0) | SealType.AttackOnce;
                     var arg = InventoryItemChangedArg.Update(record);
