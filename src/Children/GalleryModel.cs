@@ -60,8 +60,7 @@ namespace BrateVo.DotRike.Game.Children
         {
             // True only when some record lists this enemy id and is tamed; a boss record also
             // qualifies here.
-            var result = GalleryAchievements.Items.OfType<GalleryAchievementEnemy>().Any(x => ((GalleryMasterEnemy)x.GalleryMaster).EnemyMasterIds.Contains(enemyMasterId) && x.IsTamed == true);
-            return result;
+            return GalleryAchievements.Items.OfType<GalleryAchievementEnemy>().Any(x => ((GalleryMasterEnemy)x.GalleryMaster).EnemyMasterIds.Contains(enemyMasterId) && x.IsTamed == true);
         }
 
         public int GetGalleryTotalCount()
@@ -299,27 +298,27 @@ namespace BrateVo.DotRike.Game.Children
             {
                 // Achievements are keyed by gallery master id, so different enemy or item ids that
                 // share one gallery entry merge into a single record.
-                var hasAchievement = GalleryAchievements.GetItem(achievement.GalleryMasterId.ToIdentity());
-                if (hasAchievement != null)
+                var storedAchievement = GalleryAchievements.GetItem(achievement.GalleryMasterId.ToIdentity());
+                if (storedAchievement != null)
                 {
                     // Enemy records accumulate: kill and crystal counts are summed, and the tamed
                     // flag is an OR, so an incoming false never clears a tame.
-                    if (hasAchievement.Discriminator == GalleryAchievementType.Enemy)
+                    if (storedAchievement.Discriminator == GalleryAchievementType.Enemy)
                     {
-                        ((GalleryAchievementEnemy)hasAchievement).KilledCount += ((GalleryAchievementEnemy)achievement).KilledCount;
-                        ((GalleryAchievementEnemy)hasAchievement).CrystalDroppedCount += ((GalleryAchievementEnemy)achievement).CrystalDroppedCount;
-                        ((GalleryAchievementEnemy)hasAchievement).IsTamed = (((GalleryAchievementEnemy)hasAchievement).IsTamed == true ||
-                                                                             ((GalleryAchievementEnemy)achievement).IsTamed == true) ? true : false;
-                        yield return new SyncDifferenceItem("GalleryAchievements", InventoryItemChangedArg.Update(hasAchievement));
+                        ((GalleryAchievementEnemy)storedAchievement).KilledCount += ((GalleryAchievementEnemy)achievement).KilledCount;
+                        ((GalleryAchievementEnemy)storedAchievement).CrystalDroppedCount += ((GalleryAchievementEnemy)achievement).CrystalDroppedCount;
+                        ((GalleryAchievementEnemy)storedAchievement).IsTamed = (((GalleryAchievementEnemy)storedAchievement).IsTamed == true ||
+                                                                                ((GalleryAchievementEnemy)achievement).IsTamed == true);
+                        yield return new SyncDifferenceItem("GalleryAchievements", InventoryItemChangedArg.Update(storedAchievement));
                     }
                     else
                     {
                         // Item records produce an update only when the acquired flag differs;
                         // equal records produce nothing. Acquired stays set once it is.
-                        if (((GalleryAchievementItem)hasAchievement).IsAcquired != ((GalleryAchievementItem)achievement).IsAcquired)
+                        if (((GalleryAchievementItem)storedAchievement).IsAcquired != ((GalleryAchievementItem)achievement).IsAcquired)
                         {
-                            ((GalleryAchievementItem)hasAchievement).IsAcquired |= ((GalleryAchievementItem)achievement).IsAcquired;
-                            yield return new SyncDifferenceItem("GalleryAchievements", InventoryItemChangedArg.Update(hasAchievement));
+                            ((GalleryAchievementItem)storedAchievement).IsAcquired |= ((GalleryAchievementItem)achievement).IsAcquired;
+                            yield return new SyncDifferenceItem("GalleryAchievements", InventoryItemChangedArg.Update(storedAchievement));
                         }
                     }
                 }
@@ -340,11 +339,11 @@ namespace BrateVo.DotRike.Game.Children
             {
                 // The running count joins favourites already saved with those picked earlier in
                 // this batch, so one batch never pushes the list past FavoriteMaxCount.
-                var currentFavoriteMaxCount = favoriteMonsterList.Count() + favoriteMonsters.Length;
+                var currentFavoriteCount = favoriteMonsterList.Count() + favoriteMonsters.Length;
                 // A monster is added only while the tamed total is still below FavoriteMaxCount,
                 // so favourites are filled automatically only in the early stage of taming, and a
                 // gallery entry already in either list is skipped.
-                if (enemy.IsTamed == true && currentTamedCount < favoriteMaxCount && currentFavoriteMaxCount < favoriteMaxCount &&
+                if (enemy.IsTamed == true && currentTamedCount < favoriteMaxCount && currentFavoriteCount < favoriteMaxCount &&
                     !(favoriteMonsters.Contains(enemy.GalleryMasterId) || favoriteMonsterList.Contains(enemy.GalleryMasterId)))
                 {
                     favoriteMonsterList.Add(enemy.GalleryMasterId);
