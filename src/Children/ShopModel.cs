@@ -151,18 +151,18 @@ namespace BrateVo.DotRike.Game.Children
             {
                 // 所持済のヘッドギアは購入不可
                 var possessedHeadgearIds = Parent.ItemModel.GetHeadgearItemsForAllCharacters().Select(x => x.Id);
-                var headgear = ((ShopMaster)(ShopMasterMedal)master).GetRewardItems().FirstOrDefault();
+                var headgear = master.GetRewardItems().FirstOrDefault();
                 if (headgear != null && possessedHeadgearIds.Contains(headgear.ItemMasterId))
                     return false;
             }
 
             // ヘッドギアパックを取得できる場合
-            var challenger = master.TryGetHeadgearPack();
-            if (challenger != null)
+            var headgearPack = master.TryGetHeadgearPack();
+            if (headgearPack != null)
             {
                 // すでに全て保有していたら購入不可
                 var possessedHeadgearIds = Parent.ItemModel.GetHeadgearItemsForAllCharacters().Select(x => x.Id);
-                if (challenger.Items.All(x => possessedHeadgearIds.Contains(x.ItemMasterId)))
+                if (headgearPack.Items.All(x => possessedHeadgearIds.Contains(x.ItemMasterId)))
                     return false;
             }
 
@@ -362,7 +362,7 @@ namespace BrateVo.DotRike.Game.Children
             if (nextTimeZone == null)
                 return false;
             var utcDt = dt.Value.UtcDateTime;
-            nextDt = new DateTimeOffset(utcDt.Year, utcDt.Month, utcDt.Day, nextTimeZone.StartHour, 0, 0, new TimeSpan(0));
+            nextDt = new DateTimeOffset(utcDt.Year, utcDt.Month, utcDt.Day, nextTimeZone.StartHour, 0, 0, TimeSpan.Zero);
             // For example, at 23:00 UTC with a next start hour of 6, today's 06:00 has passed, so
             // the result is 06:00 tomorrow.
             if (nextDt <= utcDt) //過去データなら
@@ -463,7 +463,7 @@ namespace BrateVo.DotRike.Game.Children
                 // Window bounds use today's date in UTC at the start and end hours, moved back or
                 // forward a day to bracket the current time. For example, start 22 and end 6 at
                 // 02:00 give yesterday 22:00 to today 06:00.
-                var start = new DateTimeOffset(nowDt.Year, nowDt.Month, nowDt.Day, TimeZone.StartHour, 0, 0, new TimeSpan(0));
+                var start = new DateTimeOffset(nowDt.Year, nowDt.Month, nowDt.Day, TimeZone.StartHour, 0, 0, TimeSpan.Zero);
                 if (start > nowDt)
                     start = start.AddDays(-1);
                 return start;
@@ -471,7 +471,7 @@ namespace BrateVo.DotRike.Game.Children
 
             private DateTimeOffset GetEndDt(DateTimeOffset nowDt)
             {
-                var end = new DateTimeOffset(nowDt.Year, nowDt.Month, nowDt.Day, TimeZone.EndHour, 0, 0, new TimeSpan(0));
+                var end = new DateTimeOffset(nowDt.Year, nowDt.Month, nowDt.Day, TimeZone.EndHour, 0, 0, TimeSpan.Zero);
                 if (end <= nowDt)
                     end = end.AddDays(1);
                 return end;
