@@ -15,11 +15,11 @@ namespace BrateVo.DotRike.Game.Children
         {
             // A new ID is one more than the largest stored one, or 0 when the list is empty;
             // reading the same tip twice adds a second record.
-            int maxId = 0;
+            int newId = 0;
             if (Parent.Repository.ReadTips.Items.Any())
-                maxId = Parent.Repository.ReadTips.Items.Max(x => x.Id) + 1;
+                newId = Parent.Repository.ReadTips.Items.Max(x => x.Id) + 1;
 
-            var readTips = new ReadTips(maxId, dungeonId, tipsId);
+            var readTips = new ReadTips(newId, dungeonId, tipsId);
             var changeSet = new SyncDifferenceItem(nameof(SyncRepository.ReadTips), InventoryItemChangedArg.Add(readTips));
             Parent.Repository.ChangeImmediate(changeSet);
             Parent.SaveSyncResult();
