@@ -213,8 +213,7 @@ namespace BrateVo.DotRike.Game.Children
         {
             // Without network time no instant completions are offered, so changing the device
             // clock cannot reset the daily count.
-            var ts = new TimeService();
-            var dt = ts.GetNtpTime();
+            var dt = new TimeService().GetNtpTime();
             if (dt == null)
             {
                 return 0;
@@ -281,8 +280,7 @@ namespace BrateVo.DotRike.Game.Children
 
         public bool TryGetExpeditionCompleteInstantlyDate(out DateTimeOffset serverTime)
         {
-            var ts = new TimeService();
-            var dt = ts.GetNtpTime();
+            var dt = new TimeService().GetNtpTime();
             if (dt == null)
             {
                 serverTime = new DateTimeOffset();
@@ -476,16 +474,16 @@ namespace BrateVo.DotRike.Game.Children
             // 排他IDを取得
             var id = Parent.ItemModel.GetMaxItemId() + 1;
 
-            var items = expeditionMaster.JustOnceItemLotteryTable;
+            var justOnceTable = expeditionMaster.JustOnceItemLotteryTable;
             // Probability is read as a value out of 10000, so 2500 gives a 25% chance of trying
             // the one-time table before the regular rewards.
-            if (items != null && _random.Next(10000) < items.Probability)
+            if (justOnceTable != null && _random.Next(10000) < justOnceTable.Probability)
             {
-                var im = GetJustOnceItem(items.Rewards);
+                var im = GetJustOnceItem(justOnceTable.Rewards);
                 if (im != null)
                 {
                     lotteryFirstTime = true;
-                    dramaMasterId = items.DramaMasterId;
+                    dramaMasterId = justOnceTable.DramaMasterId;
                     item = new Item(id, im.Id, 0, null);
                 }
             }
@@ -493,8 +491,8 @@ namespace BrateVo.DotRike.Game.Children
             if (item == null)
             {
                 var im = Choose(expeditionMaster.Rewards);
-                var ba = expeditionMaster.LotteryAbility(im, _random);
-                item = new Item(id, im.Id, im.CalcItemValue(_random), ba);
+                var ability = expeditionMaster.LotteryAbility(im, _random);
+                item = new Item(id, im.Id, im.CalcItemValue(_random), ability);
             }
 
             item.With(Masters);
@@ -520,9 +518,9 @@ namespace BrateVo.DotRike.Game.Children
         private ItemMaster Choose(ItemLotteryItem[] lotteryItem)
         {
             // Weighted draw over the summed weights. For example, weights 10, 30 and 60 give max
-            // 100; a roll of 35 skips the first (35-10=25), is not below 30 on the second, so no,
-            // it becomes 25 after subtracting 10 and is below 30, so the second item wins. An
-            // empty table sums to zero, which is passed straight to Next.
+            // 100; a roll of 35 is not below 10, so 10 is subtracted, and the remaining 25 is below
+            // 30, so the second item wins. An empty table sums to zero, which is passed straight
+            // to Next.
             var max = lotteryItem.Sum(x => x.Probability);
             var random = _random.Next(max);
             foreach (var item in lotteryItem)
