@@ -221,7 +221,7 @@ namespace BrateVo.DotRike.Game.Children
         /// </summary>
         static ClientConfig LoadClientConfigInternal(IStorage baseStorage)
         {
-            var option = baseStorage.OpenFolder("Option");
+            var option = baseStorage.OpenFolder(StorageFolderNames.OptionKey);
             var kv = new LocalFolderKeyValueStorage(option);
             var json = kv.Read(_configStorageKey);
             // With no stored config, defaults apply: all three volumes at 1 and Japanese as the
@@ -242,7 +242,7 @@ namespace BrateVo.DotRike.Game.Children
 
         static void SaveClientConfigInternal(IStorage baseStorage, ClientConfig config)
         {
-            var option = baseStorage.OpenFolder("Option");
+            var option = baseStorage.OpenFolder(StorageFolderNames.OptionKey);
             var kv = new LocalFolderKeyValueStorage(option);
             var json = _serializer.SerializeToString(config);
             kv.Write(_configStorageKey, json);
@@ -252,21 +252,21 @@ namespace BrateVo.DotRike.Game.Children
         {
             // Clears only the settings folder; the consent record lives in a separate folder and
             // survives this call.
-            Storage.OpenFolder("Option").DeleteAll();
+            Storage.OpenFolder(StorageFolderNames.OptionKey).DeleteAll();
         }
 
         public void SetGdprAgreed()
         {
-            var option = Storage.OpenFolder("Gdpr");
-            var kv = new LocalFolderKeyValueStorage(option);
+            var gdpr = Storage.OpenFolder(StorageFolderNames.GdprKey);
+            var kv = new LocalFolderKeyValueStorage(gdpr);
             var json = _serializer.SerializeToString(new Gdpr(true));
             kv.Write(_gdprStorageKey, json);
         }
 
         public bool GetGdprAgreed()
         {
-            var option = Storage.OpenFolder("Gdpr");
-            var kv = new LocalFolderKeyValueStorage(option);
+            var gdpr = Storage.OpenFolder(StorageFolderNames.GdprKey);
+            var kv = new LocalFolderKeyValueStorage(gdpr);
             var json = kv.Read(_gdprStorageKey);
             // Missing or empty consent data counts as not agreed.
             if (string.IsNullOrEmpty(json))
@@ -277,7 +277,7 @@ namespace BrateVo.DotRike.Game.Children
 
         public void GdprDelete()
         {
-            Storage.OpenFolder("Gdpr").DeleteAll();
+            Storage.OpenFolder(StorageFolderNames.GdprKey).DeleteAll();
         }
     }
 }
