@@ -138,13 +138,13 @@ namespace BrateVo.DotRike.Game
                 .OnSuccessWithTask(res =>
                 {
                     // サーバーから本バージョンダウンロード
-                    var response = new CacheMasterRepository(initApi, storage, serializer, masterId => new GetMastersOption(masterId, null));
-                    Masters = response;
+                    var cacheMasters = new CacheMasterRepository(initApi, storage, serializer, masterId => new GetMastersOption(masterId, null));
+                    Masters = cacheMasters;
 
                     MasterVersion = res.MasterVersion;
 
                     // ダウンロードが終わったらMasters通知をだす感じですかね
-                    return response.LoadAllAsync(res.MasterVersion);
+                    return cacheMasters.LoadAllAsync(res.MasterVersion);
                 })
                 .OnSuccess(() =>
                 {
