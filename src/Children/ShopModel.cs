@@ -95,29 +95,29 @@ namespace BrateVo.DotRike.Game.Children
             {
                 if (x.Discriminator == ShopMasterType.Charge)
                 {
-                    var y = (ShopMasterCharge)x;
-                    switch (y.Product.Discriminator)
+                    var chargeMaster = (ShopMasterCharge)x;
+                    switch (chargeMaster.Product.Discriminator)
                     {
                         case ChargeShopProductType.Character:
-                            y.IsPurchased = Parent.CharacterModel.IsUnlocked(y.Product.ProductMaster.CharacterMaster.Id);
-                            yield return y;
+                            chargeMaster.IsPurchased = Parent.CharacterModel.IsUnlocked(chargeMaster.Product.ProductMaster.CharacterMaster.Id);
+                            yield return chargeMaster;
                             break;
                         case ChargeShopProductType.GameParameter:
-                            y.IsPurchased = !IsAvailablePurchase(x);
-                            yield return y;
+                            chargeMaster.IsPurchased = !IsAvailablePurchase(x);
+                            yield return chargeMaster;
                             break;
                         case ChargeShopProductType.Common:
                             // Common products not matching either setting master are left out of
                             // the list.
-                            if (y.Product.ProductMasterId == Masters.HomeSettingMaster.HideAdBannerProductMasterId)
+                            if (chargeMaster.Product.ProductMasterId == Masters.HomeSettingMaster.HideAdBannerProductMasterId)
                             {
-                                y.IsPurchased = Repository.IsHideAdBanner.Item;
-                                yield return y;
+                                chargeMaster.IsPurchased = Repository.IsHideAdBanner.Item;
+                                yield return chargeMaster;
                             }
-                            else if (y.Product.ProductMasterId == Masters.DungeonSettingMaster.SalvageProductMasterId)
+                            else if (chargeMaster.Product.ProductMasterId == Masters.DungeonSettingMaster.SalvageProductMasterId)
                             {
-                                y.IsPurchased = Repository.IsDungeonSalvation.Item;
-                                yield return y;
+                                chargeMaster.IsPurchased = Repository.IsDungeonSalvation.Item;
+                                yield return chargeMaster;
                             }
                             break;
                     }
