@@ -9,7 +9,7 @@ namespace BrateVo.DotRike.Game
         /// <summary>
         /// The file lives at SyncResult/SyncResult.dat1 under the root storage.
         /// </summary>
-        const string DataFileExtensions = ".dat1";
+        const string DataFileExtension = ".dat1";
         readonly string _filePath;
 
         /// <summary>
@@ -17,7 +17,7 @@ namespace BrateVo.DotRike.Game
         /// </summary>
         public SyncResultStorage(IStorage storage, ISerializerFactory serializer, string aesKey) : base(storage.OpenFolder(StorageFolderNames.SyncResultKey), serializer, aesKey, true)
         {
-            _filePath = StorageFolderNames.SyncResultKey + DataFileExtensions;
+            _filePath = StorageFolderNames.SyncResultKey + DataFileExtension;
         }
 
         public SyncResult Load()
